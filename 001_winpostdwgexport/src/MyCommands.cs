@@ -25,7 +25,6 @@ using adb = Autodesk.AutoCAD.DatabaseServices;
 using aed = Autodesk.AutoCAD.EditorInput;
 using subst = Autodesk.AutoCAD.DatabaseServices.SymbolTable;
 using rec = Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord;
-using acgi = Autodesk.AutoCAD.GraphicsInterface;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 

@@ -16,7 +16,7 @@ using System.Reflection;
 using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
-using dwgexporter;
+using win_postdwgexport;
 
 [assembly: CommandClass(typeof(dwgexport_post.MyCommands))]
 [assembly: ExtensionApplication(typeof(dwgexport_post.MyPlugin))]
