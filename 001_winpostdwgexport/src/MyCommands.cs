@@ -238,7 +238,7 @@ namespace win_postdwgexport
                                                 // stays 0 and the notice below is written.
                                                 if(blXdataFound==1)
                                                 {
-                                                    if (val.TypeCode == (int)DxfCode.Real)
+                                                    if (val.TypeCode == (int)DxfCode.ExtendedDataReal)
                                                     {
                                                         breite = Convert.ToDouble(val.Value);
                                                     }
@@ -1144,7 +1144,7 @@ namespace win_postdwgexport
                                     {
                                         if (hoeheSpalteDetected == 1)
                                         {
-                                            if (val.TypeCode == (int)DxfCode.Real)
+                                            if (val.TypeCode == (int)DxfCode.ExtendedDataReal)
                                             {
                                                 elevation = Convert.ToDouble(val.Value);
                                             }
@@ -1701,7 +1701,7 @@ namespace win_postdwgexport
                 // come between them.
                 foreach (TypedValue val in xdata)
                 {
-                    if (headerSpalteFound == 1 && val.TypeCode == (int)DxfCode.Real)
+                    if (headerSpalteFound == 1 && val.TypeCode == (int)DxfCode.ExtendedDataReal)
                     {
                         return Convert.ToDouble(val.Value);
                     }
