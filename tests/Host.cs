@@ -11,7 +11,8 @@ namespace Tests
         public string Type;
         public List<KeyValuePair<int, string>> Pairs = new List<KeyValuePair<int, string>>();
         public string this[int code] { get { return Pairs.Where(p => p.Key == code).Select(p => p.Value).FirstOrDefault(); } }
-        public double Num(int code) { return double.Parse(this[code], System.Globalization.CultureInfo.InvariantCulture); }
+        public double Num(int code) { return Nums(code)[0]; }
+        public List<double> Nums(int code) { return All(code).Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToList(); }
         public List<string> All(int code) { return Pairs.Where(p => p.Key == code).Select(p => p.Value).ToList(); }
     }
 

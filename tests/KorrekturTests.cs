@@ -72,7 +72,7 @@ namespace Tests
             Assert.All(mlines, m => Assert.Equal("MTY1", m[2]));
             Assert.Equal(5, mlines[0].Num(40));
             Assert.Equal(1, mlines[1].Num(40));          // XDATA width 500 * 0.002
-            List<double> xs = mlines[0].All(11).Select(double.Parse).ToList(), ys = mlines[0].All(21).Select(double.Parse).ToList();
+            List<double> xs = mlines[0].Nums(11), ys = mlines[0].Nums(21);
             Assert.Equal(9, xs.Count);                   // arc length 15.7 at spacing 2: six points between
             for (int i = 2; i < 8; i++) Assert.Equal(5, Math.Sqrt(Math.Pow(xs[i] - 15, 2) + Math.Pow(ys[i], 2)), 9);
             Assert.Equal(new[] { "MTY9_10" }, Of(drawing, "LWPOLYLINE").Select(p => p[6]));
