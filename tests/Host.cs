@@ -93,6 +93,11 @@ namespace Tests
             };
         }
 
+        public static List<Rec> Of(string drawing, string type)
+        {
+            return Read(drawing).Where(r => r.Type == type).ToList();
+        }
+
         public static List<Rec> Read(string path)
         {
             string[] lines = File.ReadAllLines(path);

@@ -22,11 +22,6 @@ namespace Tests
             return Host.Run(drawing, before + "win_dwgkorrektur\n" + template + "\n", answer, Host.Plugin001);
         }
 
-        static List<Rec> Of(string drawing, string type)
-        {
-            return Host.Read(drawing).Where(r => r.Type == type).ToList();
-        }
-
         static string Beside(string drawing, string suffix)
         {
             return Path.Combine(Path.GetDirectoryName(drawing), "drawing" + suffix);
@@ -44,7 +39,7 @@ namespace Tests
                 Host.Choose("Leitungsplan")(f);
             });
             Assert.Equal(new[] { "Leitungsplan" }, plans);
-            List<Rec> hatches = Of(drawing, "HATCH");
+            List<Rec> hatches = Host.Of(drawing, "HATCH");
             Assert.Equal(2.5, hatches[0].Num(41));
             Assert.Equal("35", hatches[0][370]);
             Assert.Equal(405, hatches[0].Num(52), 6);   // 50 gon -> (500 - 50) / 200 * pi
@@ -66,7 +61,7 @@ namespace Tests
                 Host.Find<TextBox>(f, "txtBogensegmentierung").Text = "2";
                 Host.Choose("Leitungsplan")(f);
             });
-            List<Rec> mlines = Of(drawing, "MLINE");
+            List<Rec> mlines = Host.Of(drawing, "MLINE");
             Assert.Equal(2, mlines.Count);
             Assert.All(mlines, m => Assert.Equal("Leitung", m[8]));
             Assert.All(mlines, m => Assert.Equal("MTY1", m[2]));
@@ -75,7 +70,7 @@ namespace Tests
             List<double> xs = mlines[0].Nums(11), ys = mlines[0].Nums(21);
             Assert.Equal(9, xs.Count);                   // arc length 15.7 at spacing 2: six points between
             for (int i = 2; i < 8; i++) Assert.Equal(5, Math.Sqrt(Math.Pow(xs[i] - 15, 2) + Math.Pow(ys[i], 2)), 9);
-            Assert.Equal(new[] { "MTY9_10" }, Of(drawing, "LWPOLYLINE").Select(p => p[6]));
+            Assert.Equal(new[] { "MTY9_10" }, Host.Of(drawing, "LWPOLYLINE").Select(p => p[6]));
             Assert.Contains("MTY9", File.ReadAllText(Beside(drawing, "_dwg_nachbearbeitung.txt")));
             Assert.Contains("Hinweis", Host.MessageBoxes);
         }
@@ -85,7 +80,7 @@ namespace Tests
         {
             string drawing = Host.Drawing("0 INSERT 8 Schacht 2 S 10 5 20 6 30 0" + X + "1000 NUMMER 1000 P1 1000 HOEHE 1040 412.5");
             Korrektur(drawing, Host.Choose("Leitungsplan", "chkCoordinateFile"));
-            Assert.Equal(412.5, Of(drawing, "INSERT")[0].Num(30));
+            Assert.Equal(412.5, Host.Of(drawing, "INSERT")[0].Num(30));
             Assert.Contains("P1        5.000      6.000      412.500", File.ReadAllText(Beside(drawing, "_koordinatenbericht.txt")));
         }
 
@@ -94,7 +89,7 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatch("Wald", "SOLID", 3.04, -2.96) + Hatch("Wald", "SOLID", 20, 20));
             string output = Korrektur(drawing, Host.Choose("Leitungsplan", "chkSetHatchOrigin"));
-            Assert.All(Of(drawing, "HATCH"), h => Assert.Equal(new[] { "3", "-3" }, new[] { h[43], h[44] }));
+            Assert.All(Host.Of(drawing, "HATCH"), h => Assert.Equal(new[] { "3", "-3" }, new[] { h[43], h[44] }));
             Assert.DoesNotContain("SOLID  ((", output);
         }
 
@@ -114,7 +109,7 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatch("Wald", "SOLID"), "0 LAYER 2 Leer 62 3 0 LAYER 2 Wald 62 5");
             Korrektur(drawing, Host.Choose("Leitungsplan", "chkPurgeLayers"));
-            Assert.Equal(new[] { "0", "Wald" }, Of(drawing, "LAYER").Select(l => l[2]));
+            Assert.Equal(new[] { "0", "Wald" }, Host.Of(drawing, "LAYER").Select(l => l[2]));
         }
 
         [Fact]
@@ -123,8 +118,8 @@ namespace Tests
             string drawing = Host.Drawing(Hatch("0", "SOLID", extra: "420 16777215") + Hatch("Flaeche", "SOLID", extra: X + "1000 WINKEL 1040 100")
                                           + Hatch("Wald", "ANSI31"));
             Korrektur(drawing, Host.Choose("Leitungsplan", "chkXplodeHatches", "chkLogFile"));
-            Assert.Empty(Of(drawing, "HATCH"));
-            List<Rec> outlines = Of(drawing, "LWPOLYLINE");
+            Assert.Empty(Host.Of(drawing, "HATCH"));
+            List<Rec> outlines = Host.Of(drawing, "LWPOLYLINE");
             Assert.Equal(new[] { "Flaeche", "Wald" }, outlines.Select(p => p[8]));   // the white hatch on 0 is gone
             Assert.Equal(new[] { "16711680", "25" }, new[] { outlines[0][420], outlines[0][370] });
             Assert.Contains("Winkel in XML 100 umgerechneter Wert", File.ReadAllText(Beside(drawing, "_dwg_nachbearbeitung.txt")));
@@ -135,7 +130,7 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatch("Wald", "SOLID", extra: X + "1000 ART 1001 ANDERE 1000 bleibt"));
             Korrektur(drawing, Host.Choose("Leitungsplan", "chkDelXdata"));
-            Assert.Equal(new[] { "ANDERE", "bleibt" }, Of(drawing, "HATCH")[0].Pairs.Where(p => p.Key > 1000 - 1).Select(p => p.Value));
+            Assert.Equal(new[] { "ANDERE", "bleibt" }, Host.Of(drawing, "HATCH")[0].Pairs.Where(p => p.Key > 1000 - 1).Select(p => p.Value));
         }
 
         [Fact]
@@ -143,8 +138,8 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatch("0", "SOLID") + Hatch("Wald", "SOLID"));
             Korrektur(drawing, Host.Choose("Leitungsplan", "chkMoveHatchLayerOn0"));
-            Assert.Equal(new[] { "Schraffur0", "Wald" }, Of(drawing, "HATCH").Select(h => h[8]));
-            Assert.Equal("9", Of(drawing, "LAYER").Single(l => l[2] == "Schraffur0")[62]);
+            Assert.Equal(new[] { "Schraffur0", "Wald" }, Host.Of(drawing, "HATCH").Select(h => h[8]));
+            Assert.Equal("9", Host.Of(drawing, "LAYER").Single(l => l[2] == "Schraffur0")[62]);
         }
 
         [Fact]
@@ -179,7 +174,7 @@ namespace Tests
             }
             Korrektur(drawing, f => Host.Find<Button>(f, "btnAbbrechen").PerformClick());
             Korrektur(drawing, null, "");
-            Assert.Equal(1, Of(drawing, "HATCH")[0].Num(41));
+            Assert.Equal(1, Host.Of(drawing, "HATCH")[0].Num(41));
             Assert.False(File.Exists(Beside(drawing, "_dwg_nachbearbeitung.txt")));
         }
     }

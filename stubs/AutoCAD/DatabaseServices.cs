@@ -62,7 +62,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<DBObject> items = new List<DBObject>();
 
-        public void Add(DBObject obj) { items.Add(obj); }
+        internal void Add(DBObject obj) { items.Add(obj); }
         public IEnumerator<DBObject> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -303,7 +303,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName { get { return "POINT"; } }
         internal override IEnumerable<Point3d> ExtentPoints { get { yield return Position; } }
 
-        public Point3d Position { get; internal set; }
+        internal Point3d Position { get; set; }
     }
 
     public class SymbolTableRecord : DBObject
@@ -434,7 +434,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly DBDictionary mlineStyles = new DBDictionary();
 
         /// <summary>A new drawing: model space, layer "0" (current) and Mline style "STANDARD" (current).</summary>
-        public Database()
+        internal Database()
         {
             modelSpace = new BlockTableRecord(this) { Name = "*Model_Space" };
             Clayer = layers.Add(new LayerTableRecord { Name = "0" });

@@ -33,7 +33,7 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Vector3d GetVectorTo(Point3d p) { return new Vector3d(p.X - X, p.Y - Y, p.Z - Z); }
 
-        public Point3d TransformBy(Matrix3d m)
+        internal Point3d TransformBy(Matrix3d m)
         {
             return new Point3d(X + m.Translation.X, Y + m.Translation.Y, Z + m.Translation.Z);
         }
