@@ -79,6 +79,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     else if (code == 1071) xdata.Add(new TypedValue(code, int.Parse(value, Invariant)));
                     continue;
                 }
+                // Vertices (10/20, 42) go to the polyline, or to the hatch's latest loop.
+                Polyline vertexOwner = hatch != null ? hatch.Loops.LastOrDefault() : polyline;
                 switch (code)
                 {
                     case 8: entity.Layer = value; break;
@@ -94,17 +96,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     case 30: case 31: z = D(value); break;
                     case 20: case 21:
                         y = D(value);
-                        Polyline target = hatch != null ? hatch.Loops.LastOrDefault() : polyline;
-                        if (target != null && code == 20)
+                        if (vertexOwner != null && code == 20)
                         {
-                            target.Vertices.Add(new Point2d(x, y));
-                            target.Bulges.Add(0);
+                            vertexOwner.Vertices.Add(new Point2d(x, y));
+                            vertexOwner.Bulges.Add(0);
                         }
                         if (mline != null && code == 21) mline.AppendSegment(new Point3d(x, y, 0));
                         break;
                     case 42:
-                        Polyline owner = hatch != null ? hatch.Loops.LastOrDefault() : polyline;
-                        if (owner != null && owner.Bulges.Count > 0) owner.Bulges[owner.Bulges.Count - 1] = D(value);
+                        if (vertexOwner != null && vertexOwner.Bulges.Count > 0) vertexOwner.Bulges[vertexOwner.Bulges.Count - 1] = D(value);
                         break;
                     case 70: if (polyline != null) polyline.Closed = (int.Parse(value, Invariant) & 1) == 1; break;
                     case 92: if (hatch != null) hatch.Loops.Add(new Polyline { Closed = true }); break;
