@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -14,19 +15,23 @@ namespace Tests
         {
             string drawing = Host.Drawing(
                 "0 LWPOLYLINE 8 Leitung 6 MTY1_50 10 0 20 0 10 10 20 0 42 1 10 20 20 0" +
+                " 0 LWPOLYLINE 8 Leitung 6 MTY1_50 70 1 10 0 20 30 10 10 20 30 10 10 20 40 42 0.5" +
+                " 0 LWPOLYLINE 8 Leitung 6 MTY1_abc 10 0 20 45 10 20 20 45" +
                 " 0 LWPOLYLINE 8 Rohr 6 WMTY 10 0 20 50 10 20 20 50" +
                 " 0 LWPOLYLINE 8 Leitung 6 Continuous 10 0 20 60 10 1 20 60");
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(drawing), "MTY1.mln"), "0\nMLSTYLE\n2\nMTY1\n");
             string output = Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002);
-            Assert.Contains("Anzahl Linien = 3", output);
-            Assert.Equal(3, Host.Of(drawing, "LWPOLYLINE").Count);
+            Assert.Contains("Anzahl Linien = 5", output);
+            Assert.Contains("Linientyp 'MTY1_abc': Skalierung ist keine Zahl", output);
+            Assert.Equal(5, Host.Of(drawing, "LWPOLYLINE").Count);
             List<Rec> mlines = Host.Of(drawing, "MLINE");
-            Assert.Equal(new[] { "Leitung", "Rohr" }, mlines.Select(m => m[8]));
+            Assert.Equal(new[] { "Leitung", "Leitung", "Rohr" }, mlines.Select(m => m[8]));
             Assert.All(mlines, m => Assert.Equal(new[] { "MTY1", "5" }, new[] { m[2], m[40] }));   // no "_": previous style and scale
             Assert.Equal(12, mlines[0].All(11).Count);   // start, arc start, nine arc points, end
             Assert.Equal(-5, mlines[0].Nums(21)[6], 9);   // the arc's middle: bulge 1 turns counter-clockwise, below the chord
-            Rec point = Host.Of(drawing, "POINT").Single();
-            Assert.Equal(new[] { "Leitung", "10", "0" }, new[] { point[8], point[10], point[20] });
+            Assert.Equal(new[] { "1", "3", "1" }, mlines.Select(m => m[71]));   // the closed polyline gives a closed Mline
+            Assert.Equal(12, mlines[1].All(11).Count);   // three vertices, nine points of the closing arc
+            Assert.Empty(Host.Of(drawing, "POINT"));
         }
 
         [Fact]
@@ -37,7 +42,7 @@ namespace Tests
             Assert.Single(Host.Read(drawing), r => r.Type == "POINT");
 
             drawing = Host.Drawing("0 LWPOLYLINE 8 Leitung 6 MTY7_20 10 0 20 0 10 10 20 0");
-            Assert.Contains("Exception -->: FileNotFound", Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002));
+            Assert.Contains("Could not find file \"MTY7.mln\".", Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002));
             Assert.Equal(new[] { "STANDARD", "2" }, new[] { Host.Of(drawing, "MLINE")[0][2], Host.Of(drawing, "MLINE")[0][40] });
         }
 
@@ -47,9 +52,18 @@ namespace Tests
         public void SchraffDialogSetsScalesOfTheChosenPlan()
         {
             string drawing = Host.Drawing(Hatches);
-            string output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002);
-            Assert.Contains("Schraffur ansi31 mit Skalierfaktor 1 - neuer Skalierfaktor: 5", output);
-            Assert.Equal(new[] { "5", "10", "1" }, Host.Of(drawing, "HATCH").Select(h => h[41]));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma; the mapping file has a point
+            try
+            {
+                string output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002);
+                Assert.Contains("Schraffur ansi31 mit Skalierfaktor 1 - neuer Skalierfaktor: 5", output);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { "5", "7.5", "1" }, Host.Of(drawing, "HATCH").Select(h => h[41]));
         }
 
         [Fact]
@@ -57,6 +71,7 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatches);
             Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnAbbrechen").PerformClick(), Host.Plugin002);
+            Assert.DoesNotContain("Fehler", Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnOK").PerformClick(), Host.Plugin002));
             string mapping = Path.Combine(Path.GetDirectoryName(Host.Plugin002), "schraffur_mapping.xml");
             File.Move(mapping, mapping + ".weg");
             try

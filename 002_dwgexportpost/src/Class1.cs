@@ -24,6 +24,9 @@ namespace dwgexport_post
 {
 	public class MyCommands
 	{
+		// Debug-Punkte an Bogenanfängen nur im Debug-Modus setzen
+		bool debugOn = false;
+
 		[CommandMethod("win_mlinien")]
 		public void MyCommand()
 		{
@@ -66,13 +69,19 @@ namespace dwgexport_post
 							string[] parts = LineTypeName.Split('_');
 							if (parts.Length==2)
 							{
-								mlineStyle = parts[0];
 								// The line type name is split at '_' into style and scale;
 								// "MTY1_50" gives style "MTY1" and scale 5.0. With no '_' or more
 								// than one, the style and scale of the previous polyline are
-								// reused. Double.Parse uses the current culture and throws on text
-								// that is not a number.
-								scale = Double.Parse(parts[1])/10;
+								// reused. A scale that is not a number (current culture) skips
+								// the polyline.
+								double skalierung;
+								if (!Double.TryParse(parts[1], out skalierung))
+								{
+									Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nLinientyp '{0}': Skalierung ist keine Zahl, Linie wird übergangen.", LineTypeName);
+									continue;
+								}
+								mlineStyle = parts[0];
+								scale = skalierung/10;
 							}
 
 							Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("MLininetype, Skalierfaktor: {0},{1}",mlineStyle,scale); 
@@ -92,7 +101,7 @@ namespace dwgexport_post
 							}
 							catch (Autodesk.AutoCAD.Runtime.Exception ex)
 							{
-								if (ex.ErrorStatus == ErrorStatus.FileSharingViolation)
+								if (ex.ErrorStatus == ErrorStatus.FileNotFound)
 								{
 									Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nCould not find file \"{0}\".", mlStyleFile);
 								}
@@ -134,8 +143,9 @@ namespace dwgexport_post
                             // setze Multilinien Massstab
 							myMline.Scale = scale;
 
-							// For an open polyline the last vertex has bulge 0, so only closing
-							// arcs of closed polylines would be missed here.
+							// A closed polyline gives a closed Mline; its closing segment, and the
+							// points of a closing arc, come from the last vertex.
+							myMline.IsClosed = pline.Closed;
 							int inAnzahlSegmente = pline.NumberOfVertices; 
                             for (int idx = 0; idx < inAnzahlSegmente; ++idx)
 							{
@@ -147,10 +157,13 @@ namespace dwgexport_post
 									// at the wrong place.
 									myMline.AppendSegment(pnt3d); // Für Multilinen Segemnte wird der Startpunkt benötigt
 									// DEBUG: Punkt setzen
-									DBPoint pt = new DBPoint(pnt3d);
-									pt.SetDatabaseDefaults();
-									model_space.AppendEntity(pt);
-									tr.AddNewlyCreatedDBObject(pt, true);
+									if (debugOn)
+									{
+										DBPoint pt = new DBPoint(pnt3d);
+										pt.SetDatabaseDefaults();
+										model_space.AppendEntity(pt);
+										tr.AddNewlyCreatedDBObject(pt, true);
+									}
 
 
 									CircularArc3d arcSeg3d = pline.GetArcSegmentAt(idx);
@@ -222,9 +235,9 @@ namespace dwgexport_post
             {
                 BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
 
-                // The query is deferred: it is enumerated after this transaction has ended, and
-                // again on every Count() or foreach by callers.
-                var ids = modelSpace.Cast<ObjectId>().Where(id => id.ObjectClass.IsDerivedFrom(cls));
+                // The ids are collected while model space is open; callers enumerate the list after
+                // this transaction has ended.
+                var ids = modelSpace.Cast<ObjectId>().Where(id => id.ObjectClass.IsDerivedFrom(cls)).ToList();
                 tr.Commit();
 
                 return ids;
@@ -266,7 +279,7 @@ namespace dwgexport_post
                         if (mapping[i,0].ToUpper() == schraffurname.ToUpper())
                         {
                             // neuen Wert holen
-                            neueSchraffurskalierung = Convert.ToDouble(mapping[i,1]);
+                            neueSchraffurskalierung = Convert.ToDouble(mapping[i,1], System.Globalization.CultureInfo.InvariantCulture);
                             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Schraffur {0} mit Skalierfaktor {1} - neuer Skalierfaktor: {2}",
                                                                                                h.PatternName, h.PatternScale, neueSchraffurskalierung);
                             // The hatch is opened for read and upgraded only when it actually
@@ -332,6 +345,8 @@ namespace dwgexport_post
             if ((status == System.Windows.Forms.DialogResult.OK))
             {
                 selectedPlan = dialog.getSelectedPlan();
+                // OK ohne gewählten Plan: nichts zu tun
+                if (selectedPlan == "") return;
             }
             else
             {

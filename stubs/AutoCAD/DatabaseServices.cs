@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal readonly List<Point2d> Vertices = new List<Point2d>();
         internal readonly List<double> Bulges = new List<double>();
-        internal bool Closed;
+        public bool Closed { get; set; }
 
         internal override string DxfName { get { return "LWPOLYLINE"; } }
 
@@ -239,6 +239,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Style { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Scale { get; set; } = 1;
+        public bool IsClosed { get; set; }
 
         public void AppendSegment(Point3d newVertex) { Vertices.Add(newVertex); }
     }

@@ -119,6 +119,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     case 43: originX = D(value); break;
                     case 44: if (hatch != null) hatch.Origin = new Point2d(originX, D(value)); break;
                     case 40: if (mline != null) mline.Scale = D(value); break;
+                    case 71: if (mline != null) mline.IsClosed = (int.Parse(value, Invariant) & 2) == 2; break;
                 }
                 if (mline != null && code == 31 && mline.Vertices.Count > 0)
                 {
@@ -209,6 +210,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     pair(2, ((MlineStyle)mline.Style.Object).Name);
                     pair(40, mline.Scale);
+                    pair(71, mline.IsClosed ? 3 : 1);
                     pair(72, mline.Vertices.Count);
                     foreach (Point3d vertex in mline.Vertices)
                     {
