@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -33,11 +34,20 @@ namespace Tests
             string drawing = Host.Drawing(Hatch("Wald", "ANSI31") + Hatch("Gebaeude", "ANSI37", extra: X + "1000 ART 1040 2")
                                           + Hatch("Gebaeude", "ANSI37", extra: X + "1000 ART 1040 3"));
             List<string> plans = null;
-            Korrektur(drawing, f =>
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma; the template has a point
+            try
             {
-                plans = Host.Find<ListBox>(f, "lstPlanauswahl").Items.Cast<string>().ToList();
-                Host.Choose("Leitungsplan")(f);
-            });
+                Korrektur(drawing, f =>
+                {
+                    plans = Host.Find<ListBox>(f, "lstPlanauswahl").Items.Cast<string>().ToList();
+                    Host.Choose("Leitungsplan")(f);
+                });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal(new[] { "Leitungsplan" }, plans);
             List<Rec> hatches = Host.Of(drawing, "HATCH");
             Assert.Equal(2.5, hatches[0].Num(41));
@@ -52,8 +62,9 @@ namespace Tests
         {
             string drawing = Host.Drawing(
                 "0 LWPOLYLINE 8 Leitung 6 MTY1_50 10 0 20 0 10 10 20 0 42 1 10 20 20 0" +
-                " 0 LWPOLYLINE 8 Leitung 6 MTY1_50_B 10 0 20 50 10 20 20 50" + X + "1000 BREITE 1040 500" +
+                " 0 LWPOLYLINE 8 Leitung 6 MTY1_50_B 70 1 10 0 20 50 10 20 20 50 10 20 20 55" + X + "1000 BREITE 1040 500" +
                 " 0 LWPOLYLINE 8 Leitung 6 LINIENENDE 10 0 20 60 10 1 20 60" +
+                " 0 LWPOLYLINE 8 Leitung 6 MTY1_abc 10 0 20 65 10 1 20 65" +
                 " 0 LWPOLYLINE 8 Leitung 6 MTY9_10 10 0 20 70 10 1 20 70");
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(drawing), "MTY1.mln"), "0\nMLSTYLE\n2\nMTY1\n");
             Korrektur(drawing, f =>
@@ -67,12 +78,24 @@ namespace Tests
             Assert.All(mlines, m => Assert.Equal("MTY1", m[2]));
             Assert.Equal(5, mlines[0].Num(40));
             Assert.Equal(1, mlines[1].Num(40));          // XDATA width 500 * 0.002
+            Assert.Equal(new[] { "1", "3" }, mlines.Select(m => m[71]));   // the closed polyline gives a closed Mline
             List<double> xs = mlines[0].Nums(11), ys = mlines[0].Nums(21);
             Assert.Equal(9, xs.Count);                   // arc length 15.7 at spacing 2: six points between
             for (int i = 2; i < 8; i++) Assert.Equal(5, Math.Sqrt(Math.Pow(xs[i] - 15, 2) + Math.Pow(ys[i], 2)), 9);
-            Assert.Equal(new[] { "MTY9_10" }, Host.Of(drawing, "LWPOLYLINE").Select(p => p[6]));
+            Assert.Equal(new[] { "MTY1_abc", "MTY9_10" }, Host.Of(drawing, "LWPOLYLINE").Select(p => p[6]));
             Assert.Contains("MTY9", File.ReadAllText(Beside(drawing, "_dwg_nachbearbeitung.txt")));
+            Assert.Contains("Linientyp 'MTY1_abc' hat keinen Skalierfaktor", File.ReadAllText(Beside(drawing, "_dwg_nachbearbeitung.txt")));
             Assert.Contains("Hinweis", Host.MessageBoxes);
+
+            drawing = Host.Drawing("0 LWPOLYLINE 8 Leitung 6 MTY1_50 10 0 20 0 10 10 20 0 42 1 10 20 20 0");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(drawing), "MTY1.mln"), "0\nMLSTYLE\n2\nMTY1\n");
+            Korrektur(drawing, f =>
+            {
+                Host.Find<TextBox>(f, "txtBogensegmentierung").Text = "0";
+                Host.Choose("Leitungsplan")(f);
+            });
+            Assert.Equal(17, Host.Of(drawing, "MLINE").Single().All(11).Count);   // spacing 0 falls back to 1: fourteen points between
+            Assert.Contains("Ungültige Eingabe für Bogensegmentierung", File.ReadAllText(Beside(drawing, "_dwg_nachbearbeitung.txt")));
         }
 
         [Fact]

@@ -194,9 +194,15 @@ namespace win_postdwgexport
                                 newMLineStyleRef = array[0];
                                 // The number after the underscore is divided by 10 to give the
                                 // Mline scale. For example, linetype "MTY_25" gives style "MTY"
-                                // and scale 2.5. double.Parse throws on a non-numeric part and
-                                // uses the current culture's decimal separator.
-                                mlscale = (double.Parse(array[1])/10);
+                                // and scale 2.5. It is read in the current culture; a part that
+                                // is not a number skips the line with a notice.
+                                if (!double.TryParse(array[1], out mlscale))
+                                {
+                                    sbLogText.Append("\n* * * Hinweis: Linientyp '" + pl_linetype + "' hat keinen Skalierfaktor nach '_'. Linie wird übergangen.");
+                                    numHinweise++;
+                                    continue;
+                                }
+                                mlscale = mlscale / 10;
                                 //Zusätzlich mit XData prüfen ob eine konfigurierte Zuweisung vorliegt
                                 //wenn ja dann hat die Länge des Arrays drei Felder
                                 //und das Zweite ist der Spaltenname
@@ -355,6 +361,9 @@ namespace win_postdwgexport
 
                                 newmline.LinetypeScale = pline.LinetypeScale;
                                 newmline.Scale = mlscale;
+                                // A closed polyline gives a closed Mline, so its closing segment
+                                // (or closing arc, from the last vertex) is drawn.
+                                newmline.IsClosed = pline.Closed;
 
                                 //Kreiert die Punkte für den neuen Bogen mit den Stützstellen
                                 //mit float würde eine Präzision von +/- 1mm bereits kaum erreichbar sein!!
@@ -502,7 +511,7 @@ namespace win_postdwgexport
                         double? xdata_colValue = null;
                         double? conf_colValue=null;
                         if(mapping[i, 6]!=null)
-                            conf_colValue = Convert.ToDouble(mapping[i, 6]);
+                            conf_colValue = Convert.ToDouble(mapping[i, 6], System.Globalization.CultureInfo.InvariantCulture);
                         double skalierfaktor;
                         bool blHatchok = true;
                         if (newPatternname.ToUpper() == pname.ToUpper() && newLayername.ToUpper() == layername.ToUpper())
@@ -555,7 +564,7 @@ namespace win_postdwgexport
                                 
                             if(blHatchok==true)
                             {
-                            skalierfaktor = Convert.ToDouble(mapping[i, 1]);
+                            skalierfaktor = Convert.ToDouble(mapping[i, 1], System.Globalization.CultureInfo.InvariantCulture);
                             
                             msg = "\n Schraffur '" + hatch.PatternName + "' auf Layer '" + layername + "' Skalierfaktor alt/neu '" + hatch.PatternScale + "' / '" + skalierfaktor + "'";
                             sbLogText.Append(msg);
@@ -599,7 +608,7 @@ namespace win_postdwgexport
                             msg = "";
 
                             //Schraffurwinkel aus XML Konfigdatei einholen und AutoCAD Werten umrechnen
-                            bool winkelok = double.TryParse(mapping[i, 4], out defaultSchraffurwinkel);
+                            bool winkelok = double.TryParse(mapping[i, 4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out defaultSchraffurwinkel);
                             if (winkelok)
                             {
                                 // Converts the configured angle from gon (400 per full circle) to
@@ -736,8 +745,9 @@ namespace win_postdwgexport
             if (numHatches < 1) return;
 
             // White hatches on layer 0 are deleted before the mapping runs, so they are neither
-            // re-patterned nor exploded at the end.
+            // re-patterned nor exploded at the end; the hatches are listed again without them.
             deleteHatchesOnLayer0();
+            hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
@@ -826,7 +836,7 @@ namespace win_postdwgexport
 
                             if (blHatchok == true)
                             {
-                                skalierfaktor = Convert.ToDouble(mapping[i, 1]);
+                                skalierfaktor = Convert.ToDouble(mapping[i, 1], System.Globalization.CultureInfo.InvariantCulture);
 
                                 msg = "\n Schraffur '" + hatch.PatternName + "' auf Layer '" + layername + "' Skalierfaktor alt/neu '" + hatch.PatternScale + "' / '" + skalierfaktor + "'";
                                 sbLogText.Append(msg);
@@ -944,6 +954,9 @@ namespace win_postdwgexport
                new TypedValue(8,"0")    
             });
             var selres = ed.SelectAll(filList);
+            // SelectAll reports an empty selection as Error: no hatches on layer 0, nothing to do.
+            if (selres.Status == PromptStatus.Error)
+                return true;
             if (selres.Status != PromptStatus.OK)
             {
                 sbLogText.Append("\n Hinweis: Fehler bei Auswahl der Schraffuren.");
@@ -1035,10 +1048,8 @@ namespace win_postdwgexport
                                 doc.Editor.WriteMessage("\n Fehler (Schraffurmuster lässt sich nicht auflösen?) :" + aex.ErrorStatus);
                             sbLogText.Append("\n Hinweis: Schraffur läst sicht nicht auflösen.");
                             numHinweise++;
-                            // If a hatch cannot be exploded, the method returns before the commit,
-                            // and the transaction is disposed without Commit. All erasures and all
-                            // pieces collected so far are therefore dropped.
-                            return false;
+                            // A hatch that cannot be exploded stays; the others are exploded.
+                            continue;
                         }
                 }
 
@@ -1286,12 +1297,11 @@ namespace win_postdwgexport
             {
                 BlockTableRecord space = trans.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead) as BlockTableRecord;
-                // The query is deferred: the filter runs each time a caller enumerates it, after
-                // this transaction has closed, so every Count() and foreach walks model space
-                // again. Only ObjectIds are handed out, and ObjectClass can be read from an id
-                // without opening the object.
+                // The ids are collected into a list while model space is open, so callers can
+                // enumerate them after this transaction has closed and while they append and
+                // erase entities. ObjectClass can be read from an id without opening the object.
                 IEnumerable<ObjectId> result =
-                    space.Cast<ObjectId>().Where(id => id.ObjectClass.IsDerivedFrom(cls));
+                    space.Cast<ObjectId>().Where(id => id.ObjectClass.IsDerivedFrom(cls)).ToList();
 
                 trans.Commit();
                 return result;
@@ -1402,9 +1412,9 @@ namespace win_postdwgexport
             if (modalresult == System.Windows.Forms.DialogResult.OK)
             {    
                chosenPlanbezeichnung=planform.getSelectedPlan();
-               // An entry that is not an integer falls back to 1. A value of 0 is accepted, and
-               // the arc division then gives infinity.
-               if(!int.TryParse(planform.getEingabeBogensegmentierung(), out abstand_usereingabe))
+               // An entry that is not an integer, or 0 (the arc division would give infinity),
+               // falls back to 1.
+               if(!int.TryParse(planform.getEingabeBogensegmentierung(), out abstand_usereingabe) || abstand_usereingabe == 0)
                 {
                     abstand_usereingabe = 1; 
                     sbLogText.Append("\n* * * Hinweis - Ungültige Eingabe für Bogensegmentierung!");
@@ -1448,15 +1458,14 @@ namespace win_postdwgexport
                         Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + "'Schritt - Schraffuren bearbeiten'" + "\n");
                         modifyHatchpattern(Schraffuren);
                         TimeSpan ts = DateTime.Now.Subtract(dtS);
-                        // Seconds is only the seconds part of the TimeSpan (0–59), so a step that
-                        // runs longer than a minute shows a wrapped value.
-                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Schraffuren bearbeiten': {0}\n", ts.Seconds);
+                        // Whole seconds of the step, also past one minute.
+                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Schraffuren bearbeiten': {0}\n", (int)ts.TotalSeconds);
                         
             DateTime dtML = System.DateTime.Now;
                         Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + "'Schritt - MLinien erstellen'" + "\n");
                         mlinien_skalieren(Mlinien);
                         TimeSpan timscalemlines = DateTime.Now.Subtract(dtML);
-                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Polylinien zu M-Linien': {0}\n", timscalemlines.Seconds);
+                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Polylinien zu M-Linien': {0}\n", (int)timscalemlines.TotalSeconds);
 
         // Layer 0 is made current again, because mlinien_skalieren left the last converted
         // polyline's layer current.
@@ -1469,7 +1478,7 @@ namespace win_postdwgexport
                         Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + "'Schritt - Blöckhöhe Z setzen'" + "\n");
                         StringBuilder bloecktext = bloeckhoehe_setzen( Bloecke);
                         TimeSpan timblock = DateTime.Now.Subtract(dtBlock);
-                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Blöcke (Z) zuweisen': {0}\n", timblock.Seconds);
+                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Blöcke (Z) zuweisen': {0}\n", (int)timblock.TotalSeconds);
 
                         Autodesk.AutoCAD.DatabaseServices.HostApplicationServices hostapp = 
                             Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current;
@@ -1516,7 +1525,7 @@ namespace win_postdwgexport
                              Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + "'Schritt - Schraffurenursprung setzen'" + "\n");
                         setHatchpatternOrigin();
                         TimeSpan tsHatchorigin = DateTime.Now.Subtract(dtHatchorigin);
-                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Schraffurursprung ändern': {0}\n", tsHatchorigin.Seconds);
+                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Schraffurursprung ändern': {0}\n", (int)tsHatchorigin.TotalSeconds);
                     }
 
             if (planform.getPurgeLayers())
@@ -1525,7 +1534,7 @@ namespace win_postdwgexport
                     Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n'Schritt - Layer bereinigen'\n");               
                 purgeLayers();
                 TimeSpan tspL = DateTime.Now.Subtract(dtpL);
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Layer bereinigen ': {0}\n", tspL.Seconds);
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Layer bereinigen ': {0}\n", (int)tspL.TotalSeconds);
             }                   
 
             if (planform.getXplodeHatches())
@@ -1542,7 +1551,7 @@ namespace win_postdwgexport
                         Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + "'Schritt - Schraffuren auflösen'" + "\n");
                         DXFforField(Schraffuren_Neu);
                         TimeSpan tsDXFforField = DateTime.Now.Subtract(dtS2);
-                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'RALREDOR Schraffuren auflösen ': {0}\n", tsDXFforField.Seconds);
+                        Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'RALREDOR Schraffuren auflösen ': {0}\n", (int)tsDXFforField.TotalSeconds);
                     }
             }
             
@@ -1552,7 +1561,7 @@ namespace win_postdwgexport
                     Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n'Schritt - XDATA löschen'\n");
                 RemoveXdata();
                 TimeSpan tsXdata = DateTime.Now.Subtract(dtXdata);
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'XDATA löschen': {0}\n", tsXdata.Seconds);
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'XDATA löschen': {0}\n", (int)tsXdata.TotalSeconds);
             }
 
 
@@ -1562,7 +1571,7 @@ namespace win_postdwgexport
                     Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n'Schritt - Abeckflächen von Layer0 verschieben'\n");
                 moveHatchesFromLayer0();
                 TimeSpan tshL = DateTime.Now.Subtract(dthL);
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Abdeckflächen verschieben': {0}\n", tshL.Seconds);
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Ausführungszeit (sec) 'Abdeckflächen verschieben': {0}\n", (int)tshL.TotalSeconds);
             }
 
                 // The log file is written when there were notices or when the user asked for it.
@@ -1594,7 +1603,7 @@ namespace win_postdwgexport
                         doc.Editor.WriteMessage("Log Datei konnte nicht angelegt werden: " + exio.Message);
                     }
                     TimeSpan tsL = DateTime.Now.Subtract(dtL);
-                    doc.Editor.WriteMessage("\nAusführungszeit (sec) 'Logdatei anlegen': {0}\n", tsL.Seconds);
+                    doc.Editor.WriteMessage("\nAusführungszeit (sec) 'Logdatei anlegen': {0}\n", (int)tsL.TotalSeconds);
                     try
                     {
                         Process.Start(logFilename);
@@ -1822,7 +1831,7 @@ namespace win_postdwgexport
 
             XDocument doc = XDocument.Load(filename);
             XElement schraffurparent = doc.Root.Element("Schraffuren");
-            var schraffursegments = from seg in schraffurparent.Descendants("Schraffur")
+            var schraffursegments = from seg in (schraffurparent == null ? Enumerable.Empty<XElement>() : schraffurparent.Descendants("Schraffur"))
                                     select seg;
 
             //
@@ -2020,6 +2029,7 @@ namespace win_postdwgexport
         public void RemoveXdata()
         {
             int countXnumber=0;
+            string xdataFehler = "";
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Autodesk.AutoCAD.DatabaseServices.Database db = doc.Database;
             Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction();
@@ -2062,13 +2072,20 @@ namespace win_postdwgexport
                 progressMeter.Stop();
 
             }
-            catch
-                {tr.Abort();}
+            catch (System.Exception ex)
+                {
+                    // The transaction is aborted, so nothing was removed: no count, and a notice
+                    // instead of the success line.
+                    tr.Abort();
+                    countXnumber = 0;
+                    xdataFehler = "\n Hinweis: XDATA konnten nicht gelöscht werden: " + ex.Message;
+                    numHinweise++;
+                }
             finally
                 {tr.Dispose();}
 
             string cx = "\nAnzahl Objekte mit Xdata mit App-Name 'SAVE_MAP_TO_AUTOCAD': " + countXnumber;
-            cx = cx + "\n Xdata gelöscht.";
+            cx = cx + (xdataFehler == "" ? "\n Xdata gelöscht." : xdataFehler);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(cx);
             sbLogText.Append(cx);
             sbLogText.Append("\n ----------------------------------"); sbLogText.Append("\n        XDATA Ende"); sbLogText.Append("\n ----------------------------------");
