@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -52,17 +51,9 @@ namespace Tests
         public void SchraffDialogSetsScalesOfTheChosenPlan()
         {
             string drawing = Host.Drawing(Hatches);
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma; the mapping file has a point
-            try
-            {
-                string output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002);
-                Assert.Contains("Schraffur ansi31 mit Skalierfaktor 1 - neuer Skalierfaktor: 5", output);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+            string output = null;
+            Host.InCulture("de-DE", () => output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002));   // a decimal comma; the mapping file has a point
+            Assert.Contains("Schraffur ansi31 mit Skalierfaktor 1 - neuer Skalierfaktor: 5", output);
             Assert.Equal(new[] { "5", "7.5", "1" }, Host.Of(drawing, "HATCH").Select(h => h[41]));
         }
 

@@ -77,6 +77,21 @@ namespace Tests
             return output.ToString();
         }
 
+        /// <summary>Runs with the given culture as the current one, e.g. de-DE with its decimal comma.</summary>
+        public static void InCulture(string name, Action run)
+        {
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(name);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         public static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();

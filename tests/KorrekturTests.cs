@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -34,20 +33,11 @@ namespace Tests
             string drawing = Host.Drawing(Hatch("Wald", "ANSI31") + Hatch("Gebaeude", "ANSI37", extra: X + "1000 ART 1040 2")
                                           + Hatch("Gebaeude", "ANSI37", extra: X + "1000 ART 1040 3"));
             List<string> plans = null;
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma; the template has a point
-            try
+            Host.InCulture("de-DE", () => Korrektur(drawing, f =>   // a decimal comma; the template has a point
             {
-                Korrektur(drawing, f =>
-                {
-                    plans = Host.Find<ListBox>(f, "lstPlanauswahl").Items.Cast<string>().ToList();
-                    Host.Choose("Leitungsplan")(f);
-                });
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+                plans = Host.Find<ListBox>(f, "lstPlanauswahl").Items.Cast<string>().ToList();
+                Host.Choose("Leitungsplan")(f);
+            }));
             Assert.Equal(new[] { "Leitungsplan" }, plans);
             List<Rec> hatches = Host.Of(drawing, "HATCH");
             Assert.Equal(2.5, hatches[0].Num(41));
