@@ -19,7 +19,7 @@ namespace Tests
                 " 0 LWPOLYLINE 8 Rohr 6 WMTY 10 0 20 50 10 20 20 50" +
                 " 0 LWPOLYLINE 8 Leitung 6 Continuous 10 0 20 60 10 1 20 60");
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(drawing), "MTY1.mln"), "0\nMLSTYLE\n2\nMTY1\n");
-            string output = Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002);
+            string output = Host.Run(drawing, "win_mlinien\n", null, Host.DwgExportPost);
             Assert.Contains("Anzahl Linien = 5", output);
             Assert.Contains("Linientyp 'MTY1_abc': Skalierung ist keine Zahl", output);
             Assert.Equal(5, Host.Of(drawing, "LWPOLYLINE").Count);
@@ -37,11 +37,11 @@ namespace Tests
         public void MlinienWithoutPolylinesOrStyleFile()
         {
             string drawing = Host.Drawing("0 POINT 8 0 10 1 20 2 30 0");
-            Assert.Contains("Anzahl Linien = 0", Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002));
+            Assert.Contains("Anzahl Linien = 0", Host.Run(drawing, "win_mlinien\n", null, Host.DwgExportPost));
             Assert.Single(Host.Read(drawing), r => r.Type == "POINT");
 
             drawing = Host.Drawing("0 LWPOLYLINE 8 Leitung 6 MTY7_20 10 0 20 0 10 10 20 0");
-            Assert.Contains("Could not find file \"MTY7.mln\".", Host.Run(drawing, "win_mlinien\n", null, Host.Plugin002));
+            Assert.Contains("Could not find file \"MTY7.mln\".", Host.Run(drawing, "win_mlinien\n", null, Host.DwgExportPost));
             Assert.Equal(new[] { "STANDARD", "2" }, new[] { Host.Of(drawing, "MLINE")[0][2], Host.Of(drawing, "MLINE")[0][40] });
         }
 
@@ -52,7 +52,7 @@ namespace Tests
         {
             string drawing = Host.Drawing(Hatches);
             string output = null;
-            Host.InCulture("de-DE", () => output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002));   // a decimal comma; the mapping file has a point
+            Host.InCulture("de-DE", () => output = Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.DwgExportPost));   // a decimal comma; the mapping file has a point
             Assert.Contains("Schraffur ansi31 mit Skalierfaktor 1 - neuer Skalierfaktor: 5", output);
             Assert.Equal(new[] { "5", "7.5", "1" }, Host.Of(drawing, "HATCH").Select(h => h[41]));
         }
@@ -61,13 +61,13 @@ namespace Tests
         public void SchraffDialogCancelOrMissingMappingChangesNothing()
         {
             string drawing = Host.Drawing(Hatches);
-            Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnAbbrechen").PerformClick(), Host.Plugin002);
-            Assert.DoesNotContain("Fehler", Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnOK").PerformClick(), Host.Plugin002));
-            string mapping = Path.Combine(Path.GetDirectoryName(Host.Plugin002), "schraffur_mapping.xml");
+            Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnAbbrechen").PerformClick(), Host.DwgExportPost);
+            Assert.DoesNotContain("Fehler", Host.Run(drawing, "win_schraff_dialog\n", f => Host.Find<Button>(f, "btnOK").PerformClick(), Host.DwgExportPost));
+            string mapping = Path.Combine(Path.GetDirectoryName(Host.DwgExportPost), "schraffur_mapping.xml");
             File.Move(mapping, mapping + ".weg");
             try
             {
-                Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.Plugin002);
+                Host.Run(drawing, "win_schraff_dialog\n", Host.Choose("Leitungsplan"), Host.DwgExportPost);
             }
             finally
             {

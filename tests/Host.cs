@@ -20,8 +20,8 @@ namespace Tests
     /// the plug-ins, the typed lines on standard input; dialogs are answered by a Windows Forms timer.</summary>
     public static class Host
     {
-        public static readonly string Plugin001 = typeof(win_postdwgexport.MyCommands).Assembly.Location;
-        public static readonly string Plugin002 = typeof(dwgexport_post.MyCommands).Assembly.Location;
+        public static readonly string WinPostDwgExport = typeof(win_postdwgexport.MyCommands).Assembly.Location;
+        public static readonly string DwgExportPost = typeof(dwgexport_post.MyCommands).Assembly.Location;
 
         /// <summary>Captions of the message boxes that were closed during the last run.</summary>
         public static List<string> MessageBoxes = new List<string>();

@@ -19,7 +19,7 @@ namespace Tests
 
         static string Korrektur(string drawing, Action<Form> answer, string template = "planvorlage.xml", string before = "")
         {
-            return Host.Run(drawing, before + "win_dwgkorrektur\n" + template + "\n", answer, Host.Plugin001);
+            return Host.Run(drawing, before + "win_dwgkorrektur\n" + template + "\n", answer, Host.WinPostDwgExport);
         }
 
         static string Beside(string drawing, string suffix)
@@ -113,7 +113,7 @@ namespace Tests
             string output = Korrektur(drawing, Host.Choose("Leitungsplan", "chkSetHatchOrigin"), before: "win_dwgkorrektur_debug\n");
             Assert.Contains("Debug Mode = ': True", output);
             Assert.Contains("SOLID  ((3.04,-2.96,0),(13.04,7.04,0))", output);
-            output = Host.Run(drawing, "win_dwgkorrektur_debug\nwin_dwgkorrektur_debug\n", null, Host.Plugin001);
+            output = Host.Run(drawing, "win_dwgkorrektur_debug\nwin_dwgkorrektur_debug\n", null, Host.WinPostDwgExport);
             Assert.Contains("Debug Mode = ': False", output);
         }
 
@@ -171,7 +171,7 @@ namespace Tests
         public void InvalidTemplateCancelAndNoFileChangeNothing()
         {
             string drawing = Host.Drawing(Hatch("Wald", "ANSI31"));
-            string template = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Host.Plugin001), "planvorlage.xml"));
+            string template = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Host.WinPostDwgExport), "planvorlage.xml"));
             string[] broken =
             {
                 template.Replace("<ID>2</ID>\n    </Schraffur>\n  </Plan>", "<ID>7</ID>\n    </Schraffur>\n  </Plan>"),
