@@ -28,12 +28,12 @@ namespace dwgexport_post
 		bool debugOn = false;
 
 		[CommandMethod("win_mlinien")]
-		public void MyCommand()
+		public void Mlinien()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
 			// Polylines are looked up in model space only; other layouts and blocks are not
 			// searched.
-			var polylines = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Polyline)));
+			var polylines = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Polyline)));
 
             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nAnzahl Linien = " + polylines.Count());
 
@@ -229,7 +229,7 @@ namespace dwgexport_post
 		}
 
 
-        public static IEnumerable<ObjectId> ObjectsOfType2(Database db, RXClass cls)
+        public static IEnumerable<ObjectId> ObjectsOfType(Database db, RXClass cls)
         {
             using (OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction())
             {
@@ -247,7 +247,7 @@ namespace dwgexport_post
         public void modifyHatchpattern(string[,] mapping)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
-            var hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Hatch)));
+            var hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Hatch)));
 
             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nAnzahl Schraffuren = " + hatches.Count());
 
@@ -304,7 +304,7 @@ namespace dwgexport_post
 
 
         [CommandMethod("win_schraff_dialog")]
-        public void MyCommand3()
+        public void SchraffDialog()
         {
             // Mapping-Datei im Ordner der Dll
             string filename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "schraffur_mapping.xml");
@@ -332,7 +332,7 @@ namespace dwgexport_post
             frmSchraffPlanauswahl dialog = new frmSchraffPlanauswahl();
             try
             {
-                dialog.fillLListBox_Planauswahl(items);
+                dialog.fillListBox_Planauswahl(items);
             }
             catch (System.IndexOutOfRangeException)
             {

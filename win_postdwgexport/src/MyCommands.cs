@@ -36,7 +36,7 @@ namespace win_postdwgexport
     {
         /// <summary>
         /// These counters and flags live on the command class instance, so every step writes into
-        /// the shared log and the shared notice count. MyCommand3 resets them at the start of each
+        /// the shared log and the shared notice count. DwgKorrektur resets them at the start of each
         /// run.
         /// </summary>
         bool blLogging = false;
@@ -67,7 +67,7 @@ namespace win_postdwgexport
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             numHatches = 0;
-            var hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
+            var hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
             numHatches = hatches.Count();
             if (numHatches < 1) return;
 
@@ -138,7 +138,7 @@ namespace win_postdwgexport
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             numproPLines = 0;
             numLinienende = 0;
-            var polylines = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Polyline)));
+            var polylines = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Polyline)));
             numPLines = polylines.Count();
 
             sbLogText.Append("\n\n");
@@ -353,7 +353,7 @@ namespace win_postdwgexport
                                 newmline.Style = doc.Database.CmlstyleID;
                                 newmline.Normal = Vector3d.ZAxis;
                                 string plineLayer = pline.Layer;
-                                // Makes the polyline's layer current. MyCommand3 sets layer 0
+                                // Makes the polyline's layer current. DwgKorrektur sets layer 0
                                 // current again after this step. lt[plineLayer] throws if the
                                 // layer is missing, but the layer cannot be missing because the
                                 // polyline is on it.
@@ -473,7 +473,7 @@ namespace win_postdwgexport
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-            var hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
+            var hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
             numHatches = hatches.Count();
             numproHatches = 0;
             if (numHatches < 1) return;
@@ -653,7 +653,7 @@ namespace win_postdwgexport
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-            var hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
+            var hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
             numHatches = hatches.Count();
             numproHatches = 0;
             if (numHatches < 1) return;
@@ -739,7 +739,7 @@ namespace win_postdwgexport
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             
-            var hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
+            var hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
             numHatches = hatches.Count();
             numproHatches = 0;
             if (numHatches < 1) return;
@@ -747,7 +747,7 @@ namespace win_postdwgexport
             // White hatches on layer 0 are deleted before the mapping runs, so they are neither
             // re-patterned nor exploded at the end; the hatches are listed again without them.
             deleteHatchesOnLayer0();
-            hatches = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
+            hatches = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Hatch)));
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
@@ -1094,7 +1094,7 @@ namespace win_postdwgexport
             sbKoordinaten.AppendLine();
             sbKoordinaten.Append("Punktnummer").Append("     ").Append("Y").Append("               ").Append("X").Append("               ").Append("Hoehe");
             sbKoordinaten.AppendLine();
-            var blocks = ObjectsOfType2(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.BlockReference)));
+            var blocks = ObjectsOfType(doc.Database, RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.BlockReference)));
             numproBlocks = 0;
             int hinweisBlocks = 0;
             numBlocks = blocks.Count();
@@ -1290,7 +1290,7 @@ namespace win_postdwgexport
         /// <param name="db">The database to act upon.</param>
         /// <param name="cls">The runtime class of type of objects to keep in the result.</param>
         /// <returns>An enumerable sequence of ObjectId</returns>
-        public static IEnumerable<ObjectId> ObjectsOfType2(Database db, RXClass cls)
+        public static IEnumerable<ObjectId> ObjectsOfType(Database db, RXClass cls)
         {
             using (OpenCloseTransaction trans =
                        db.TransactionManager.StartOpenCloseTransaction())
@@ -1356,7 +1356,7 @@ namespace win_postdwgexport
         }
 
         [Autodesk.AutoCAD.Runtime.CommandMethod("win_dwgkorrektur_debug")]
-        public void MyCommand4()
+        public void DwgKorrekturDebug()
         {
             // This toggles debug mode, and the setting lasts only while the add-in stays loaded.
             debugOn = !debugOn;
@@ -1364,7 +1364,7 @@ namespace win_postdwgexport
         }
 
         [Autodesk.AutoCAD.Runtime.CommandMethod("win_dwgkorrektur")]
-        public void MyCommand3()
+        public void DwgKorrektur()
         {
             string chosenXmlFilename="";
             List<string> pblist = new List<string>();
@@ -1401,7 +1401,7 @@ namespace win_postdwgexport
             {
                 // The form fills its list from plbs, and an index error there is only reported,
                 // not raised.
-                planform.fillLListBox_Planauswahl(plbs);
+                planform.fillListBox_Planauswahl(plbs);
             }
             catch(IndexOutOfRangeException)
             {
