@@ -58,11 +58,8 @@ namespace win_postdwgexport
         /// </summary>
         Autodesk.AutoCAD.Colors.Color col = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 9);
 
-        #region Wing-1-Schraffuren Abdeckfläche von Layer 0 verschieben
+        #region Schraffuren Abdeckfläche von Layer 0 verschieben
        
-        /// <summary>
-        /// Wing - DWG-2-Schraffuren
-        /// </summary>
         public void moveHatchesFromLayer0()
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -129,9 +126,9 @@ namespace win_postdwgexport
             }
         }
 
-        #endregion Wing-1
+        #endregion
 
-        #region Wing-3-ML-Skalierung
+        #region ML-Skalierung
        
         public void mlinien_skalieren(string[,] mapping)
         {
@@ -465,9 +462,9 @@ namespace win_postdwgexport
         }
 
 
-        #endregion Wing-3-ML-Skalierung
+        #endregion ML-Skalierung
 
-        #region Wing-5-Schraffuren Anpassungen an Plan-Template
+        #region Schraffuren Anpassungen an Plan-Template
 
         public void modifyHatchpattern(string[,] mapping)
         {
@@ -643,9 +640,9 @@ namespace win_postdwgexport
                 sbLogText.Append("\n ----------------------------------"); sbLogText.Append("\n        Schraffuren Ende"); sbLogText.Append("\n ----------------------------------");
             }
         }
-        #endregion Wing - 5 - Schraffuren Anpassungen an Plan-Template
+        #endregion Schraffuren Anpassungen an Plan-Template
 
-        #region Wing-4 - Schraffurursprung ändern
+        #region Schraffurursprung ändern
         /// <summary>
         /// Setzt den Schraffurursprung immer auf den Minimumpunkt des der Zeichnung (Modelspace) in der der M-Code aufgerufen wird.
         /// </summary>
@@ -726,9 +723,9 @@ namespace win_postdwgexport
                 sbLogText.Append("\n ----------------------------------"); sbLogText.Append("\n        Schraffuren - Ursprung neu setzen  Ende"); sbLogText.Append("\n ----------------------------------");
             }
         }
-        #endregion Wing - 4 - Schraffurursprung ändern
+        #endregion Schraffurursprung ändern
 
-        #region Wing-DXF-Schraffurumwandlung gemäss Planvorlagendatei
+        #region Schraffurumwandlung gemäss Planvorlagendatei
         /// <summary>
         /// Fährt die Anpassungen der Schraffuren nach gemäss der XML-Konfig-Datei auf Basis der bestehenden Schraffuren und ihrer Lage.
         /// i.d.F. Lage = Layer
@@ -1071,9 +1068,9 @@ namespace win_postdwgexport
             sbLogText.Append(msg);
             return true;
         }
-        #endregion Wing-DXF-Schraffurumwandlung
+        #endregion Schraffurumwandlung
 
-        #region Wing-6-Blöcke anpassen
+        #region Blöcke anpassen
         /// <summary>
         /// Setzt die elevationen der Blöcke  anhand der jeweiligen Spaltenname / -werten vom aktuellen XDATA je Blockreferenz.
         /// </summary>
@@ -1266,7 +1263,7 @@ namespace win_postdwgexport
             }
         }
 
-        #endregion  Wing-6-Blöcke anpassen
+        #endregion Blöcke anpassen
 
         #region Generelle Methoden
 
@@ -2025,7 +2022,7 @@ namespace win_postdwgexport
 
         #endregion
 
-        #region XData entfernen ins Modul einbauen
+        #region XData entfernen
         public void RemoveXdata()
         {
             int countXnumber=0;
