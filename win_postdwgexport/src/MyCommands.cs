@@ -72,8 +72,8 @@ namespace win_postdwgexport
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                ObjectId BlockTableRecord = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
-                tr.GetObject(BlockTableRecord, OpenMode.ForWrite);
+                ObjectId modelSpaceId = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                tr.GetObject(modelSpaceId, OpenMode.ForWrite);
 
                 ProgressMeter progressMeter = new ProgressMeter();
                 progressMeter.Start("Abeckflächen:");
@@ -477,8 +477,8 @@ namespace win_postdwgexport
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                 ObjectId BlockTableRecord = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
-                 tr.GetObject(BlockTableRecord, OpenMode.ForWrite);
+                 ObjectId modelSpaceId = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                 tr.GetObject(modelSpaceId, OpenMode.ForWrite);
                  
                 //NumHatches
                 string msg = "\n Anzahl der Schraffuren (gesamt): " + numHatches;
@@ -571,8 +571,8 @@ namespace win_postdwgexport
                             LineWeight newlw=0;
                             int lwTemp=0;
                             int newlwint = 0;
-                            bool dimok = int.TryParse(mapping[i, 3], out lwTemp);
-                                    if (!dimok)
+                            bool lineweightParsed = int.TryParse(mapping[i, 3], out lwTemp);
+                                    if (!lineweightParsed)
                                     {
                                         lwTemp = 0;
                                         msg = "HINWEIS: Schraffur - Linienstärke - Wert " + mapping[i, 3] + " nicht auswertbar, auf 0 gesetzt.";
@@ -582,7 +582,7 @@ namespace win_postdwgexport
                                     }
                             //möglichen Linientstärken vergleichen, wenn es einen Treffer gibt,
                             //diese übernehmen
-                                    bool mytest = false;
+                                    bool lineweightFound = false;
                                     // The configured line weight is kept only if it equals one of
                                     // the LineWeight enum values. Any other number falls back to
                                     // 0.
@@ -591,11 +591,11 @@ namespace win_postdwgexport
                                         if (lwTemp == enumval)
                                         {
                                             newlwint = enumval;
-                                            mytest = true;
+                                            lineweightFound = true;
                                             break;
                                         }
                                     }
-                                    if(mytest==false)
+                                    if(lineweightFound==false)
                                     {
                                         msg= "\n HINWEIS Schraffur - Linienstärke - Wert " + mapping[i, 3] + " entspricht keiner AutoCAD Linienstärke -  auf 0 gesetzt.";
                                         numHinweise++;
@@ -657,8 +657,8 @@ namespace win_postdwgexport
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                 ObjectId BlockTableRecord = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
-                 tr.GetObject(BlockTableRecord, OpenMode.ForWrite);
+                 ObjectId modelSpaceId = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                 tr.GetObject(modelSpaceId, OpenMode.ForWrite);
                  
                 //NumHatches
                 string msg = "\n Anzahl der Schraffuren (gesamt): " + numHatches;
@@ -748,8 +748,8 @@ namespace win_postdwgexport
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                ObjectId BlockTableRecord = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
-                tr.GetObject(BlockTableRecord, OpenMode.ForWrite);
+                ObjectId modelSpaceId = Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                tr.GetObject(modelSpaceId, OpenMode.ForWrite);
 
                 string msg = "";
                 sbLogText.Append("\n\n"); sbLogText.Append("\n ----------------------------------"); sbLogText.Append("\n        SchraffurenNeu Anfang"); sbLogText.Append("\n ----------------------------------");
@@ -843,8 +843,8 @@ namespace win_postdwgexport
                                 LineWeight newlw=0;
                                 int lwTemp=0;
                                 int newlwint = 0;
-                                bool dimok = int.TryParse(mapping[i, 3], out lwTemp);
-                                if (!dimok)
+                                bool lineweightParsed = int.TryParse(mapping[i, 3], out lwTemp);
+                                if (!lineweightParsed)
                                 {
                                     lwTemp = 0;
                                     msg = "HINWEIS: Schraffur - Linienstärke - Wert " + mapping[i, 3] + " nicht auswertbar, auf 0 gesetzt.";
@@ -854,17 +854,17 @@ namespace win_postdwgexport
                                 }
                                 //möglichen Linientstärken vergleichen, wenn es einen Treffer gibt,
                                 //diese übernehmen
-                                bool mytest = false;
+                                bool lineweightFound = false;
                                 foreach (int enumval in Enum.GetValues(typeof(LineWeight)))
                                 {
                                     if (lwTemp == enumval)
                                     {
                                         newlwint = enumval;
-                                        mytest = true;
+                                        lineweightFound = true;
                                         break;
                                     }
                                 }
-                                if (mytest == false)
+                                if (lineweightFound == false)
                                 {
                                     msg = "\n HINWEIS Schraffur - Linienstärke - Wert " + mapping[i, 3] + " entspricht keiner AutoCAD Linienstärke -  auf 0 gesetzt.";
                                     numHinweise++;
@@ -883,19 +883,19 @@ namespace win_postdwgexport
                                 //aus 255,255,255 extrahieren und in Schraffur schreiben:
                                 if(newColorRGB!="")
                                 {
-                                    string[] ra = newColorRGB.Split(',');
-                                    if(ra.Length==3)
+                                    string[] rgb = newColorRGB.Split(',');
+                                    if(rgb.Length==3)
                                     {
                                         byte red;
                                         byte green;
                                         byte blue;
 
-                                        bool dimok1 = byte.TryParse(ra[0], out red);
-                                        bool dimok2 = byte.TryParse(ra[1], out green);
-                                        bool dimok3 = byte.TryParse(ra[2], out blue);
+                                        bool redOk = byte.TryParse(rgb[0], out red);
+                                        bool greenOk = byte.TryParse(rgb[1], out green);
+                                        bool blueOk = byte.TryParse(rgb[2], out blue);
                                         // Only the red and green parts are checked. A failed blue
                                         // parse leaves blue 0.
-                                        if (dimok1 && dimok2)
+                                        if (redOk && greenOk)
                                             hatch.Color = Autodesk.AutoCAD.Colors.Color.FromRgb(red, green, blue);
                                     }
                                 }
@@ -965,8 +965,8 @@ namespace win_postdwgexport
             // Start a transaction
             using (var trans = doc.Database.TransactionManager.StartTransaction())
             {
-                var  modressBlock = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
-                trans.GetObject(modressBlock, OpenMode.ForWrite);
+                var  modelSpaceId = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                trans.GetObject(modelSpaceId, OpenMode.ForWrite);
 
                 foreach (var id in entIds)
                 {
@@ -1052,11 +1052,11 @@ namespace win_postdwgexport
 
                 // Add each of the objects in the collection to the
                 // modelspace and transaction
-                var modressBlock = (BlockTableRecord)trans.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                var currentSpace = (BlockTableRecord)trans.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 foreach (DBObject dbObj in objCol)
                 {
                     var  ent = (Entity)dbObj;
-                    modressBlock.AppendEntity(ent);
+                    currentSpace.AppendEntity(ent);
                     trans.AddNewlyCreatedDBObject(ent, true);
                 }
                 trans.Commit();
@@ -1193,15 +1193,15 @@ namespace win_postdwgexport
                                             numSpalteDetected = 1;
                                         }
                                     }
-                                    bool bltest = true;
+                                    bool blockOk = true;
                                     if(hoeheSpalteDetected==0)
                                     {
                                         sbLogText.Append("\n* * * HINWEIS - in Mapping genannte Spalte '" + spaltennameHoehe + "' wurde nicht in den XDATA gefunden.");
-                                        // bltest stays true without a height column, so the block
+                                        // blockOk stays true without a height column, so the block
                                         // is still moved and listed, to Z -1000 with the text
                                         // "keine Hoehe vorhanden". Only a missing number column
                                         // skips the block.
-                                        bltest = true;
+                                        blockOk = true;
 
                                         elevationValString = "keine Hoehe vorhanden";
                                         hinweisBlocks++;
@@ -1209,10 +1209,10 @@ namespace win_postdwgexport
                                     if (numSpalteDetected == 0)
                                     {
                                         sbLogText.Append("\n* * * HINWEIS - in Mapping genannte Spalte '" + spaltennameNummer + "' wurde nicht in den XDATA gefunden.");
-                                        bltest = false;
+                                        blockOk = false;
                                         numHinweise++;
                                     } 
-                                        if(bltest==true)
+                                        if(blockOk==true)
                                         {
                                             blockObj.UpgradeOpen();
 
@@ -2048,16 +2048,16 @@ namespace win_postdwgexport
                   // Every model-space entity is opened, and objects without this application's
                   // XDATA are only counted by the progress bar.
                   Entity ent = (Entity)tr.GetObject(id, OpenMode.ForRead, false);
-                    ResultBuffer rb2 = ent.GetXDataForApplication("SAVE_MAP_TO_AUTOCAD");
+                    ResultBuffer appXdata = ent.GetXDataForApplication("SAVE_MAP_TO_AUTOCAD");
 
-                      if (rb2 != null)
+                      if (appXdata != null)
                       {
                          ent.UpgradeOpen();
                          // Assigning XData that holds only the application name removes all XDATA
                          // for that application and leaves other applications' data in place.
                          ent.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "SAVE_MAP_TO_AUTOCAD"));
 
-                        rb2.Dispose();
+                        appXdata.Dispose();
                         countXnumber++;
                         }
                      
@@ -2081,10 +2081,10 @@ namespace win_postdwgexport
             finally
                 {tr.Dispose();}
 
-            string cx = "\nAnzahl Objekte mit Xdata mit App-Name 'SAVE_MAP_TO_AUTOCAD': " + countXnumber;
-            cx = cx + (xdataFehler == "" ? "\n Xdata gelöscht." : xdataFehler);
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(cx);
-            sbLogText.Append(cx);
+            string msg = "\nAnzahl Objekte mit Xdata mit App-Name 'SAVE_MAP_TO_AUTOCAD': " + countXnumber;
+            msg = msg + (xdataFehler == "" ? "\n Xdata gelöscht." : xdataFehler);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(msg);
+            sbLogText.Append(msg);
             sbLogText.Append("\n ----------------------------------"); sbLogText.Append("\n        XDATA Ende"); sbLogText.Append("\n ----------------------------------");
         
         }
