@@ -123,7 +123,7 @@ namespace dwgexport_post
 								// style from the current style; if the style could not be loaded,
 								// the previously current style is used.
 								HostApplicationServices.WorkingDatabase.CmlstyleID = mlID;
-								MlineStyle mstyle = (MlineStyle)tr.GetObject(mlID, OpenMode.ForWrite); 
+								tr.GetObject(mlID, OpenMode.ForWrite);
 							}
 
 
@@ -167,7 +167,6 @@ namespace dwgexport_post
 
 
 									CircularArc3d arcSeg3d = pline.GetArcSegmentAt(idx);
-									double radius = arcSeg3d.Radius;
 									Point3d center = arcSeg3d.Center;
 									double bulgeValue = pline.GetBulgeAt(idx);
 									// For a polyline arc segment, bulge = tan(included angle / 4),
@@ -325,8 +324,7 @@ namespace dwgexport_post
                 return; 
             }
 
-            string[] items = new string[Planbezeichnungen.Count];
-            items = Planbezeichnungen.ToArray();
+            string[] items = Planbezeichnungen.ToArray();
 
             // Planbezeichnungennamen in Listbox eintragen
             frmSchraffPlanauswahl dialog = new frmSchraffPlanauswahl();
@@ -391,7 +389,6 @@ namespace dwgexport_post
 
         private string[,] getSchraffurskalierungen(string Planbezeichnung, string filename)
         {
-            List<Object> parsedElements = new List<Object>();
             XDocument mappingFile = XDocument.Load(filename);
  
             XElement GesuchterPlan = null;

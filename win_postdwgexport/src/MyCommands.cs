@@ -103,16 +103,14 @@ namespace win_postdwgexport
                 acLyrTbl = acTrans.GetObject(acCurDb.LayerTableId,
                                                 OpenMode.ForRead) as LayerTable;
 
-                string sLayerName = layername;
-
                 // An existing layer is left as it is, including its colour.
-                if (acLyrTbl.Has(sLayerName) == false)
+                if (acLyrTbl.Has(layername) == false)
                 {
                     LayerTableRecord acLyrTblRec = new LayerTableRecord();
 
                     // Assign the layer the given color and a name
                     acLyrTblRec.Color = color;
-                    acLyrTblRec.Name = sLayerName;
+                    acLyrTblRec.Name = layername;
 
                     // Upgrade the Layer table for write
                     acLyrTbl.UpgradeOpen();
@@ -209,7 +207,7 @@ namespace win_postdwgexport
                                     // Only a three-part linetype name (e.g. "MTY_25_x") switches
                                     // on the XDATA width lookup. Otherwise the scale from the
                                     // linetype name is kept.
-                                    if (xdata != null && (xdata!=null && array.Length==3))
+                                    if (xdata != null && array.Length==3)
                                     {
                                         int blXdataFound = 0;
                                         string spaltenname_pline = "";
@@ -274,7 +272,7 @@ namespace win_postdwgexport
                                              {
                                                 // Width from XDATA times 0.002 gives the Mline
                                                 // scale. For example, breite 500 gives scale 1.0.
-                                                mlscale = Convert.ToDouble(breite * 0.002);
+                                                mlscale = breite * 0.002;
                                                 sbLogText.Append("\nObjekt hat Skalierfaktor berechnet:" + mlscale);
                                              }
                                         }
@@ -328,7 +326,7 @@ namespace win_postdwgexport
                                     // read it from CmlstyleID. The drawing therefore keeps the
                                     // last converted style as its current Mline style.
                                     Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase.CmlstyleID = mlinestyid;
-                                    MlineStyle mlinestilobj = tr.GetObject(mlinestyid, OpenMode.ForWrite) as MlineStyle;
+                                    tr.GetObject(mlinestyid, OpenMode.ForWrite);
                                     sbLogText.Append("\n--- neuer M-Linienstil zugewiesen: " + newMLineStyleRef);
                                     sbLogText.Append("\n--- M-Skalierfaktor: " + mlscale);
                                 }
@@ -382,7 +380,7 @@ namespace win_postdwgexport
                                         // A polyline bulge is tan(θ/4), so the included arc angle
                                         // is 4·atan(bulge). A negative bulge gives a negative
                                         // angle, so the arc is walked clockwise.
-                                        double teta = Math.Atan((double)f) * 4;
+                                        double teta = Math.Atan(f) * 4;
                                         double dteta = teta * (180 / Math.PI);
                                         // Arc length r·θ, computed through degrees. For example,
                                         // r=10 and bulge=1 give θ=π, dteta=180 and arc≈31.42.
@@ -399,9 +397,6 @@ namespace win_postdwgexport
                                         // not run.
                                         int anzpts = Math.Abs(Convert.ToInt32(y)) - 1;
                                         double angincr = teta / anzpts;
-
-                                        int segmentanz = 10;
-                                        double angincr2 = teta / segmentanz;
                                         
 
                                         double rx = bogen.StartPoint.X;
@@ -568,7 +563,6 @@ namespace win_postdwgexport
                             hatch.UpgradeOpen();
 
                             msg = "";
-                            LineWeight newlw=0;
                             int lwTemp=0;
                             int newlwint = 0;
                             bool lineweightParsed = int.TryParse(mapping[i, 3], out lwTemp);
@@ -617,8 +611,7 @@ namespace win_postdwgexport
                                 msg = "\n Schraffur - Winkel in XML " + defaultSchraffurwinkel.ToString() + " umgerechneter Wert (rad): '" + winkelrad.ToString() + "'.";
                                 sbLogText.Append(msg);
                             }
-                            newlw = (LineWeight)newlwint;
-                            hatch.LineWeight = newlw;
+                            hatch.LineWeight = (LineWeight)newlwint;
                             hatch.PatternScale = skalierfaktor;
                             // The pattern is set again with the same name so that the new scale
                             // and angle are applied to the hatch.
@@ -840,7 +833,6 @@ namespace win_postdwgexport
                                 hatch.UpgradeOpen();
 
                                 msg = "";
-                                LineWeight newlw=0;
                                 int lwTemp=0;
                                 int newlwint = 0;
                                 bool lineweightParsed = int.TryParse(mapping[i, 3], out lwTemp);
@@ -900,8 +892,7 @@ namespace win_postdwgexport
                                     }
                                 }
 
-                                newlw = (LineWeight)newlwint;
-                                hatch.LineWeight = newlw;
+                                hatch.LineWeight = (LineWeight)newlwint;
                                 hatch.PatternScale = skalierfaktor;
                                 // The pattern is replaced with SchraffurnameNeu. The pattern type
                                 // of the old hatch is kept, so the new name must exist for that
@@ -1316,11 +1307,10 @@ namespace win_postdwgexport
                 LayerTable acLyrTbl;
                 acLyrTbl = acTrans.GetObject(acCurDb.LayerTableId, OpenMode.ForRead) as LayerTable;
 
-                string sLayerName = layername;
-                if (acLyrTbl.Has(sLayerName) == true)
+                if (acLyrTbl.Has(layername) == true)
                 {
                     //Database Nutzen anstatt der AV Methode:
-                    acCurDb.Clayer = acLyrTbl[sLayerName];
+                    acCurDb.Clayer = acLyrTbl[layername];
 
                     // Save the changes and dispose of the transaction
                     acTrans.Commit();
@@ -1390,8 +1380,7 @@ namespace win_postdwgexport
                 return;
             }
             //ins Array kopieren
-            string[] plbs = new string[pblist.Count];
-            plbs = pblist.ToArray();
+            string[] plbs = pblist.ToArray();
             //jetzt den Dialog für die Auswahl öffnen
             frmSchraffPlanauswahl planform = new frmSchraffPlanauswahl();
             try 
@@ -1490,7 +1479,6 @@ namespace win_postdwgexport
                         
                         try
                         {
-                            string fullpath = Application.DocumentManager.MdiActiveDocument.Name;
                             using (StreamWriter outfile = new StreamWriter(coordinateFilename))
                             {
                                 outfile.Write(bloecktext.ToString());
@@ -1584,7 +1572,6 @@ namespace win_postdwgexport
                     sbLogText.Append("\n\n---- ENDE----");
                     try
                     {
-                        string fullpath = Application.DocumentManager.MdiActiveDocument.Name;
                         using (StreamWriter outfile = new StreamWriter(logFilename))
                         {
                             outfile.Write(sbLogText.ToString());
